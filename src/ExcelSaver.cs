@@ -28,10 +28,10 @@ namespace CardReader {
                 { "Начало", Time(c.Start) },
                 { "Конец", Time(c.End) },
                 { "Минут", c.End - c.Start },
-                { "Деятельность", Format(c.Activity, null) },
-                { "Слот", Format(c.Slot, null) },
-                { "Режим", Format(c.DrivingState, null) },
-                { "Карта", Format(c.Card, null) },
+                { "Деятельность", c.Activity.ToString() },
+                { "Слот", c.Slot.ToString() },
+                { "Режим", c.DrivingState.ToString() },
+                { "Карта", c.Card.ToString() },
                 { "Пробег за сутки", day.DayDistance },
             })).ToList();
 
@@ -59,7 +59,6 @@ namespace CardReader {
 
         static object Format(object value, string dateFormat) {
             if (value is DateTime date) return date.ToString(dateFormat);
-            if (value is Enum) return value.ToString();
             return value;
         }
 
