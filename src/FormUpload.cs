@@ -37,12 +37,10 @@ namespace CardReader
                     {
                         NetworkCredential myProxyCredentials = new NetworkCredential(Properties.Settings.Default.ProxyUser, Properties.Settings.Default.ProxyPass);
                         WebProxy myProxy = new WebProxy(proxyAddr, false) { UseDefaultCredentials = false, Credentials = myProxyCredentials };
-                        // With a proxy login set, the same NetworkCredential goes on both the
-                        // proxy and the handler, and PreAuthenticate sends it without waiting for
-                        // a challenge.
+                        // With a proxy login set, the NetworkCredential goes on the proxy alone,
+                        // so the server is never sent it.
                         handler.UseDefaultCredentials = false;
                         handler.PreAuthenticate = true;
-                        handler.Credentials = myProxyCredentials;
                         handler.Proxy = myProxy;
                     }
                 }

@@ -168,12 +168,10 @@ namespace CardReader {
                     }
 
                     // NeedUpload is called a second time in the if statement, and needUpload is
-                    // never read. The dump's hash is stored in Results after each upload, so the
-                    // same anonymized dump is skipped on later runs.
+                    // never read. The dump's hash is stored in Results after each accepted upload,
+                    // so the same anonymized dump is skipped on later runs.
                     bool needUpload = NeedUpload(dumpHash);
-                    if (NeedUpload(dumpHash)) {
-                        UploadStatsFile(fileBytes, fi.LastWriteTime.ToString());
-
+                    if (NeedUpload(dumpHash) && UploadStatsFile(fileBytes, fi.LastWriteTime.ToString())) {
                         if (Properties.Settings.Default.Results == null) {
                             Properties.Settings.Default.Results = new System.Collections.Specialized.StringCollection();
                         }
@@ -191,8 +189,7 @@ namespace CardReader {
 
                 // The server reply is expected to hold at least five ';'-separated integers.
                 // Entries that do not parse become 0, and if the request fails all five stay 0. A
-                // reply with fewer than five parts throws, and because that exception is not an
-                // HttpRequestException, the progress stays below 100.
+                // reply with fewer than five parts throws, and the run ends with that error.
                 List<int?> stat = new List<int?>() { 0, 0, 0, 0, 0 };
                 bool b = GetStatsResult(drivers, dumps, out string result);
                 if (b) {
@@ -209,14 +206,15 @@ namespace CardReader {
                 Properties.Settings.Default.Save();
                 UploadProgress?.Invoke(this, new EventArgs());
             } catch (Exception ex) {
-                // Only an AggregateException wrapping an HttpRequestException reports completion.
-                // Any other failure is ignored, UploadPercent keeps its last value, and no final
-                // event is raised.
+                // An AggregateException wrapping an HttpRequestException shows the inner message.
+                // Any failure ends the run at 100 with Error set.
                 if ((ex as AggregateException)?.InnerException is HttpRequestException ex2) {
                     Error = ex2.Message;
-                    UploadPercent = 100;
-                    UploadProgress?.Invoke(this, new EventArgs());
+                } else {
+                    Error = ex.Message;
                 }
+                UploadPercent = 100;
+                UploadProgress?.Invoke(this, new EventArgs());
             }
         }
 
@@ -317,7 +315,7 @@ namespace CardReader {
                 return code == HttpStatusCode.OK;
             } catch (Exception ex) {
                 // Network failures are rethrown so that GetStatsDoWork can stop the whole run. Any
-                // other error just reports false, and the caller ignores that value.
+                // other error just reports false, and the caller sends the dump again next run.
                 if ((ex as AggregateException)?.InnerException is HttpRequestException) {
                     throw;
                 }

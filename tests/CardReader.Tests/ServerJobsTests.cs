@@ -1,8 +1,11 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CardReader.Tests
@@ -52,6 +55,34 @@ namespace CardReader.Tests
             finally
             {
                 settings["ProxyType"] = 0;
+                settings["Url"] = server.Url;
+            }
+        }
+
+        [Fact]
+        public void TheProxyLoginGoesToTheProxyOnly()
+        {
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            settings["ProxyType"] = 2;
+            settings["ProxyAddress"] = "127.0.0.1";
+            settings["ProxyPort"] = ((IPEndPoint)proxy.LocalEndpoint).Port;
+            settings["ProxyUser"] = "proxy-user";
+            settings["ProxyPass"] = "proxy-pass";
+            settings["Url"] = "http://tachoserver.invalid/Home/";
+            try
+            {
+                Task<bool> online = Task.Run(() => Uploader.Instance.IsOnline);
+                AnswerOnce(proxy, "407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"", "");
+                Assert.Contains("\nProxy-Authorization: Basic", AnswerOnce(proxy, "401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"server\"", ""));
+                Assert.Same(online, Task.WhenAny(online, proxy.AcceptTcpClientAsync()).Result);
+                Assert.False(online.Result);
+            }
+            finally
+            {
+                proxy.Stop();
+                settings["ProxyType"] = 0;
+                settings["ProxyUser"] = "";
                 settings["Url"] = server.Url;
             }
         }
@@ -109,6 +140,51 @@ namespace CardReader.Tests
             Assert.Empty(Directory.GetFiles(Path.Combine(server.DataFolder, "stats")));
             Assert.Equal($"2;2;0;0;{dumps}", settings.SavedStat);
             Assert.Equal(2, settings.FilesCount);
+        }
+
+        [Fact]
+        public void StatsEndsWithAnErrorWhenTheReplyIsShort()
+        {
+            Uploader uploader = Uploader.Instance;
+            foreach (FileInfo queued in uploader.FilesToUpload())
+                queued.Delete();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            settings["Url"] = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/Home/";
+            try
+            {
+                Task<int> stats = Task.Run(() => Program.GetStats(uploader));
+                AnswerOnce(listener, "200 OK", "1;2");
+                Assert.True(stats.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(1, stats.Result);
+                Assert.NotEmpty(uploader.Error);
+            }
+            finally
+            {
+                listener.Stop();
+                settings["Url"] = server.Url;
+            }
+        }
+
+        /// <summary>
+        /// Answers one request at the listener with the status, and any headers after it, and the
+        /// body; returns the request's head.
+        /// </summary>
+        static string AnswerOnce(TcpListener listener, string status, string body)
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = client.GetStream();
+                StringBuilder head = new StringBuilder();
+                while (!head.ToString().EndsWith("\r\n\r\n"))
+                    head.Append((char)stream.ReadByte());
+                int length = int.Parse(Regex.Match(head.ToString(), @"Content-Length: (\d+)").Groups[1].Value);
+                for (int i = 0; i < length; i++)
+                    stream.ReadByte();
+                byte[] reply = Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}");
+                stream.Write(reply, 0, reply.Length);
+                return head.ToString();
+            }
         }
     }
 }
