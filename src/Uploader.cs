@@ -167,10 +167,8 @@ namespace CardReader {
                         if (!dumps.Contains(dumpHash)) dumps.Add(dumpHash);
                     }
 
-                    // NeedUpload is called a second time in the if statement, and needUpload is
-                    // never read. The dump's hash is stored in Results after each accepted upload,
-                    // so the same anonymized dump is skipped on later runs.
-                    bool needUpload = NeedUpload(dumpHash);
+                    // The dump's hash is stored in Results after each accepted upload, so the same
+                    // anonymized dump is skipped on later runs.
                     if (NeedUpload(dumpHash) && UploadStatsFile(fileBytes, fi.LastWriteTime.ToString())) {
                         if (Properties.Settings.Default.Results == null) {
                             Properties.Settings.Default.Results = new System.Collections.Specialized.StringCollection();
@@ -191,11 +189,10 @@ namespace CardReader {
                 // Entries that do not parse become 0, and if the request fails all five stay 0. A
                 // reply with fewer than five parts throws, and the run ends with that error.
                 List<int?> stat = new List<int?>() { 0, 0, 0, 0, 0 };
-                bool b = GetStatsResult(drivers, dumps, out string result);
-                if (b) {
+                if (GetStatsResult(drivers, dumps, out string result)) {
                     List<string> strs = result.Split(new char[] { ';' }).ToList();
                     for (int i = 0; i < 5; i++) {
-                        _ = int.TryParse(strs[i], out int v);
+                        int.TryParse(strs[i], out int v);
                         stat[i] = v;
                     }
                 }
@@ -462,7 +459,7 @@ namespace CardReader {
 
             if (!File.Exists(Path.Combine(GetStorageFolder(), fileName))) {
                 string filePath = Path.Combine(GetStorageFolder(), fileName);
-                File.WriteAllBytes(filePath, dump.ToArray());
+                File.WriteAllBytes(filePath, dump);
                 FilesCount++;
                 FilesChanged?.Invoke(this, EventArgs.Empty);
                 return filePath;
