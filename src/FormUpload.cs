@@ -59,7 +59,7 @@ namespace CardReader
             string agent = "dumper " + Application.ProductVersion;
             // Detect mono
             bool isMono = Type.GetType("Mono.Runtime") != null;
-            // Add suffix [mono] for this assembly
+            // Add suffix (mono) for this assembly
             if (isMono) agent += " (mono)";
             using (HttpClient client = new HttpClient(GetHandler()))
             {
@@ -82,7 +82,7 @@ namespace CardReader
                         {
                             // Only non-null values are sent; a null value adds no field at all,
                             // and any non-set value is sent as its ToString() text.
-                            formData.Add(new StringContent(postParameter.Value?.ToString()), postParameter.Key);
+                            formData.Add(new StringContent(postParameter.Value.ToString()), postParameter.Key);
                         }
                     }
                     // Execute RESTful API call
@@ -97,7 +97,7 @@ namespace CardReader
             string agent = "dumper " + Application.ProductVersion;
             // Detect mono
             bool isMono = Type.GetType("Mono.Runtime") != null;
-            // Add suffix [mono] for this assembly
+            // Add suffix (mono) for this assembly
             if (isMono) agent += " (mono)";
             using (HttpClient client = new HttpClient(GetHandler()))
             {
@@ -119,8 +119,8 @@ namespace CardReader
             }
         }
         /// <summary>
-        /// Holds a file's bytes with an optional name and content type; the upload methods shown do
-        /// not read it.
+        /// Holds a file's bytes with an optional name and content type; the upload methods do not
+        /// read it.
         /// </summary>
         public class FileParameter
         {
